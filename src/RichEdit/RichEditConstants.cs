@@ -17,6 +17,7 @@ namespace xJuick.RichEdit
         public const int ES_AUTOVSCROLL = 0x0040;
         public const int EM_GETCHARFORMAT = (WM_USER + 58);
         public const int EM_CHARFROMPOS = 0x00D7;
+        public const int LF_FACESIZE = 32;
 
         public static int ErrTransparentConst = -9999997;
         public static int SF_RTF = 0x0002;

@@ -493,13 +493,13 @@ namespace xJuick.RichEdit
                     cf2.cbSize = (uint)Marshal.SizeOf(cf2);
                     cf2.szFaceName = new char[REConstants.LF_FACESIZE]; // Must create a buffer to receive the font name.
 
-                    nint wParamPtr = new nint(REConstants.SCF_SELECTION);
+                    nint wParamPtr = (nint)REConstants.SCF_SELECTION;
                     // The structure is copied to unmanaged memory, filled by the control, copied
                     // back and then freed. A character counts as a link only when CFM_LINK is in
                     // the mask and CFE_LINK in the effects.
                     nint pStructure = Marshal.AllocCoTaskMem(Marshal.SizeOf(cf2));
                     Marshal.StructureToPtr(cf2, pStructure, false);
-                    nint selMessage = new nint(WinApi.SendMessage(wHandle, REConstants.EM_GETCHARFORMAT, wParamPtr, pStructure));
+                    nint selMessage = (nint)WinApi.SendMessage(wHandle, REConstants.EM_GETCHARFORMAT, wParamPtr, pStructure);
                     cf2 = (CHARFORMAT2_STRUCT)Marshal.PtrToStructure(pStructure, typeof(CHARFORMAT2_STRUCT));
 
                     // check for action isn't a link already

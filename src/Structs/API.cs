@@ -18,6 +18,8 @@ namespace xJuick.Structs
         public static string MS_DB_EVENT_DELETE = ("DB/Event/Delete");
         public static string MS_DB_EVENT_GETBLOBSIZE = ("DB/Event/GetBlobSize");
         public static string MS_DB_TIME_TIMESTAMPTOLOCAL = ("DB/Time/TimestampToLocal");
+        public static string MS_DB_CONTACT_ADD = ("DB/Contact/Add");
+        public static string MS_DB_CONTACT_DELETE = ("DB/Contact/Delete");
         public static string MS_PROTO_ADDTOCONTACT = ("Proto/AddToContact");
         public static string MS_PROTO_ISPROTOONCONTACT = ("Proto/IsProtoOnContact");
         public static string MS_PROTO_REGISTERMODULE = ("Proto/RegisterModule");
