@@ -398,8 +398,8 @@ namespace xJuick
             // takes priority over the second send's status.
             int status = 0;
             int status1 = 0;
-            // For a forked sub-contact the message is chained as it is. If it is a bot command,
-            // the struct is then pointed at the main contact and chained again below.
+            // For a forked sub-contact the message is chained as it is. Only a bot command is then
+            // pointed at the main contact and chained again below.
             if (!cm.IsMainContact(pData.hContact) && cm.IsForked(pData.hContact))
             {
                 status = MirandaContext.Current.CallService(API.MS_PROTO_CHAINSEND, wParam, lParam);
@@ -409,6 +409,10 @@ namespace xJuick
                     pData.hContact = cm.GetMainContactHandle(pData.hContact);
                     lParam = Marshal.AllocHGlobal(Marshal.SizeOf(pData));
                     Marshal.StructureToPtr(pData, lParam, false);
+                }
+                else
+                {
+                    return status;
                 }
             }
 
