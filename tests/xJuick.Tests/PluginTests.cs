@@ -3,6 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Windows.Forms;
 using ExampleHost;
 using Xunit;
 using xJuick.Core;
@@ -182,26 +185,91 @@ namespace xJuick.Tests
         [Fact]
         public void AvatarIsFetchedFromSiteAddress()
         {
-            int port = new Random().Next(20000, 40000);
-            using (var server = new HttpListener())
+            using (var server = Serve(new byte[] { 1, 2, 3 }, out string root))
             {
-                server.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                server.Start();
-                server.BeginGetContext(r =>
-                {
-                    var ctx = server.EndGetContext(r);
-                    byte[] body = { 1, 2, 3 };
-                    ctx.Response.OutputStream.Write(body, 0, body.Length);
-                    ctx.Response.Close();
-                }, null);
                 var site = SitesManager.CreateDefaultSiteInstance();
-                site.AvatarUrl = "http://127.0.0.1:" + port + "/{0}.png";
+                site.AvatarUrl = root + "{0}.png";
                 var avatars = new AvatarProcessor(site);
                 string path = null;
                 Assert.Null(avatars.GetUserAvatar("ugnich", (name, p) => path = p));
                 avatars.Process().Join(10000);
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(path));
             }
+        }
+
+        [Fact]
+        public void PreviewShowsImageThroughChosenEngine()
+        {
+            var png = new MemoryStream();
+            new Bitmap(4, 4).Save(png, ImageFormat.Png);
+            string asked = null;
+            using (var server = Serve(png.ToArray(), out string root, r => asked = r.QueryString["u"]))
+            {
+                Assert.True(ImagePreview.IsImage("http://i.example/a.PNG"));
+                Assert.False(ImagePreview.IsImage("http://i.example/a.png?s=1"));
+                Settings.Instance.PreviewEngines = new[] { new PreviewEngine("Local", root + "img?u={0}", true) };
+                ImagePreview.Show(10, 20, "http://i.example/a.png");
+                var form = (UI.PreviewForm)typeof(ImagePreview).GetField("pForm", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                for (int i = 0; i < 500 && form.Picture.Image?.Width != 4; i++)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(20);
+                }
+                Assert.Equal(4, form.Picture.Image.Width);
+                Assert.Equal("http://i.example/a.png", asked);
+                ImagePreview.Hide();
+                Assert.False(form.Visible);
+            }
+            Settings.ResetToDefault();
+        }
+
+        [Fact]
+        public void SiteEditorAndHelpOpenAndEditsReachSettings()
+        {
+            using (var help = new UI.OptionsHelp())
+            {
+                help.Show();
+                Assert.Contains("%NUMBER%", Child<TextBox>(help, "tbInfo").Text);
+            }
+            using (var editor = new UI.ActiveContacts(Settings.Instance.Sites))
+            {
+                editor.Show();
+                var list = Child<ListView>(editor, "listContacts");
+                list.Items[0].Selected = true;
+                Child<TextBox>(editor, "tbContacts").Text = "a@x" + Environment.NewLine + "  b@y " + Environment.NewLine + Environment.NewLine;
+                list.Items[0].Selected = false;
+                Child<Button>(editor, "btnAdd").PerformClick();
+                Assert.Equal(2, editor.Sites.Length);
+                Assert.Equal(new[] { "a@x", "b@y" }, editor.Sites[0].AdditionalContacts);
+                Settings.Instance.Sites = editor.Sites;
+            }
+            Settings.Save();
+            Settings.Reload();
+            Assert.Equal(new[] { "a@x", "b@y" }, Settings.Instance.Sites[0].AdditionalContacts);
+            Settings.ResetToDefault();
+            Settings.Save();
+        }
+
+        static T Child<T>(Form form, string name) where T : Control
+        {
+            return (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        }
+
+        /// <summary>Answers one request on a local port with the body; root is the server's address.</summary>
+        static HttpListener Serve(byte[] body, out string root, Action<HttpListenerRequest> seen = null)
+        {
+            root = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/";
+            var server = new HttpListener();
+            server.Prefixes.Add(root);
+            server.Start();
+            server.BeginGetContext(r =>
+            {
+                var ctx = server.EndGetContext(r);
+                seen?.Invoke(ctx.Request);
+                ctx.Response.OutputStream.Write(body, 0, body.Length);
+                ctx.Response.Close();
+            }, null);
+            return server;
         }
     }
 }
