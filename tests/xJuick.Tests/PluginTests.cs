@@ -109,6 +109,48 @@ namespace xJuick.Tests
             host.PressButton(Main, 99);
             Assert.Equal(new[] { Bot + ": #+" }, host.Sent);
             Assert.Contains(host.List(), l => l == "  > #+");
+
+            host.Toolbar.Clear();
+            Virtuoso.Miranda.Plugins.Infrastructure.EventManager.NotifyEventHooks("Skin2/IconsChanged", UIntPtr.Zero, IntPtr.Zero);
+            Assert.Equal(9, host.Toolbar.Count);
+        }
+
+        class RecordingProcessor : IMessageProcessor
+        {
+            public int Updates, Changes, AvatarSwitches;
+            public event EventHandler<ActionClickEvent> JuickClicked;
+            public void Update() => Updates++;
+            public void SettingsChanged() => Changes++;
+            public void ShowThreads() { }
+            public void Avatars() => AvatarSwitches++;
+        }
+
+        [Fact]
+        public void ReceivedMessagesSettingsAndAvatarSwitchReachOpenChat()
+        {
+            host.OpenChat(Main);
+            var cm = Field<Fork.ContactManager>("cm");
+            var chats = (System.Collections.IDictionary)cm.GetType().GetField("chats", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cm);
+            var log = new RecordingProcessor();
+            chats[Main].GetType().GetField("processor", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(chats[Main], log);
+
+            host.Receive(Main, "hi");
+            host.Send(Main, "#1");
+            Assert.Equal(1, log.Updates);
+
+            bool avatars = Settings.Instance.ShowAvatars;
+            Field<ActionProcessor>("ap").Process(Main, "xJuick://Avatars", false);
+            Assert.NotEqual(avatars, Settings.Instance.ShowAvatars);
+            Assert.Equal(1, log.AvatarSwitches);
+
+            Settings.Instance.JabberProtocolName = "JABBER2";
+            var opts = Field<Opt.Options>("opts");
+            opts.GetType().GetMethod("InvokeOnSettingsChanged", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(opts, null);
+            Assert.Equal(1, log.Changes);
+            Assert.False(cm.IsMainContact(Main));
+            Settings.ResetToDefault();
+            cm.SettingsChanged();
+            host.CloseChat(Main);
         }
 
         [Fact]
