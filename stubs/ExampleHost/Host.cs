@@ -74,6 +74,7 @@ namespace ExampleHost
         const uint BBSF_HIDDEN = 1;
 
         static readonly MirandaDatabase db = MirandaContext.Current.MirandaDatabase;
+        static readonly Owner protocolOwner = new Owner("Protocol");
         readonly Dictionary<IntPtr, List<string>> filters = new Dictionary<IntPtr, List<string>>();
         string profileDir;
 
@@ -154,13 +155,13 @@ namespace ExampleHost
                 if (MirandaContext.Current.Protocols.TryGetValue(name, out var proto) && proto.Type == ProtocolType.Filter)
                     FiltersOf(H(w)).Add(name);
                 else
-                    ContactInfo.FromHandle(H(w)).WriteSetting("p", new Owner("Protocol"), name);
+                    ContactInfo.FromHandle(H(w)).WriteSetting("p", protocolOwner, name);
                 return 0;
             });
             Service("Proto/IsProtoOnContact", (w, l) =>
             {
                 string name = Marshal.PtrToStringAnsi(l);
-                return FiltersOf(H(w)).Contains(name) || (string)ContactInfo.FromHandle(H(w)).ReadSetting("p", new Owner("Protocol"), DatabaseSettingType.AsciiString) == name ? 1 : 0;
+                return FiltersOf(H(w)).Contains(name) || ProtocolOf(H(w)) == name ? 1 : 0;
             });
             Service("Proto/CallContactService", (w, l) => ChainSend(0, l));
             Service("Proto/ChainSend", (w, l) => ChainSend((int)w.ToUInt64(), l));
@@ -226,6 +227,11 @@ namespace ExampleHost
             return list;
         }
 
+        static string ProtocolOf(IntPtr hContact)
+        {
+            return (string)ContactInfo.FromHandle(hContact).ReadSetting("p", protocolOwner, DatabaseSettingType.AsciiString);
+        }
+
         /// <summary>
         /// Hands the call to filter number <paramref name="position"/> of the contact, with the
         /// next position as wParam, and after the last filter to the contact's protocol.
@@ -235,8 +241,7 @@ namespace ExampleHost
             var ccs = (CCSDATA)Marshal.PtrToStructure(lParam, typeof(CCSDATA));
             string service = Marshal.PtrToStringAnsi(ccs.szProtoService);
             List<string> chain = FiltersOf(ccs.hContact);
-            string proto = position < chain.Count ? chain[position]
-                : (string)ContactInfo.FromHandle(ccs.hContact).ReadSetting("p", new Owner("Protocol"), DatabaseSettingType.AsciiString);
+            string proto = position < chain.Count ? chain[position] : ProtocolOf(ccs.hContact);
             return MirandaContext.Current.CallService(proto + service, new UIntPtr((uint)position + 1), lParam);
         }
 
@@ -244,7 +249,7 @@ namespace ExampleHost
         {
             IntPtr hContact = db.AddContact();
             var contact = ContactInfo.FromHandle(hContact);
-            contact.WriteSetting("p", new Owner("Protocol"), Jabber);
+            contact.WriteSetting("p", protocolOwner, Jabber);
             contact.WriteSetting("jid", new Owner(Jabber), jid);
             return hContact;
         }

@@ -36,7 +36,12 @@ namespace xJuick.Tests
 
         static T Field<T>(string name)
         {
-            return (T)host.Plugin.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(host.Plugin);
+            return Private<T>(host.Plugin, name);
+        }
+
+        static T Private<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
 
         [Fact]
@@ -130,7 +135,7 @@ namespace xJuick.Tests
         {
             host.OpenChat(Main);
             var cm = Field<Fork.ContactManager>("cm");
-            var chats = (System.Collections.IDictionary)cm.GetType().GetField("chats", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cm);
+            var chats = Private<System.Collections.IDictionary>(cm, "chats");
             var log = new RecordingProcessor();
             chats[Main].GetType().GetField("processor", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(chats[Main], log);
 
@@ -271,16 +276,16 @@ namespace xJuick.Tests
             using (var help = new UI.OptionsHelp())
             {
                 help.Show();
-                Assert.Contains("%NUMBER%", Child<TextBox>(help, "tbInfo").Text);
+                Assert.Contains("%NUMBER%", Private<TextBox>(help, "tbInfo").Text);
             }
             using (var editor = new UI.ActiveContacts(Settings.Instance.Sites))
             {
                 editor.Show();
-                var list = Child<ListView>(editor, "listContacts");
+                var list = Private<ListView>(editor, "listContacts");
                 list.Items[0].Selected = true;
-                Child<TextBox>(editor, "tbContacts").Text = "a@x" + Environment.NewLine + "  b@y " + Environment.NewLine + Environment.NewLine;
+                Private<TextBox>(editor, "tbContacts").Text = "a@x" + Environment.NewLine + "  b@y " + Environment.NewLine + Environment.NewLine;
                 list.Items[0].Selected = false;
-                Child<Button>(editor, "btnAdd").PerformClick();
+                Private<Button>(editor, "btnAdd").PerformClick();
                 Assert.Equal(2, editor.Sites.Length);
                 Assert.Equal(new[] { "a@x", "b@y" }, editor.Sites[0].AdditionalContacts);
                 Settings.Instance.Sites = editor.Sites;
@@ -290,11 +295,6 @@ namespace xJuick.Tests
             Assert.Equal(new[] { "a@x", "b@y" }, Settings.Instance.Sites[0].AdditionalContacts);
             Settings.ResetToDefault();
             Settings.Save();
-        }
-
-        static T Child<T>(Form form, string name) where T : Control
-        {
-            return (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
 
         /// <summary>Answers one request on a local port with the body; root is the server's address.</summary>
