@@ -375,7 +375,8 @@ namespace xJuick
 
         /// <summary>
         /// When CommandFilter changes the text, a new native string and a fresh copy of the CSSData
-        /// block replace lParam, so the rest of the chain sees the rewritten message.
+        /// block replace lParam, so the rest of the chain sees the rewritten message. Both are
+        /// freed once the chain has returned.
         /// </summary>
         private int SendMessage(UIntPtr wParam, IntPtr lParam)
         {
@@ -385,12 +386,13 @@ namespace xJuick
             string strMsg = Utils.Util.GetNormalRussian(pData.lParam);
 
             bool messageChanged = CommandFilter.ReplaceCommand(site, ref strMsg);
+            IntPtr ownData = IntPtr.Zero;
 
             if (messageChanged)
             {
                 int len;
                 pData.lParam = Utils.Util.GetStringPtr(strMsg, out len);
-                lParam = Marshal.AllocHGlobal(Marshal.SizeOf(pData));
+                lParam = ownData = Marshal.AllocHGlobal(Marshal.SizeOf(pData));
                 Marshal.StructureToPtr(pData, lParam, false);
             }
 
@@ -398,25 +400,37 @@ namespace xJuick
             // takes priority over the second send's status.
             int status = 0;
             int status1 = 0;
-            // For a forked sub-contact the message is chained as it is. Only a bot command is then
-            // pointed at the main contact and chained again below.
-            if (!cm.IsMainContact(pData.hContact) && cm.IsForked(pData.hContact))
+            try
             {
-                status = MirandaContext.Current.CallService(API.MS_PROTO_CHAINSEND, wParam, lParam);
+                // For a forked sub-contact the message is chained as it is. Only a bot command is
+                // then pointed at the main contact and chained again below, in this plug-in's own
+                // block.
+                if (!cm.IsMainContact(pData.hContact) && cm.IsForked(pData.hContact))
+                {
+                    status = MirandaContext.Current.CallService(API.MS_PROTO_CHAINSEND, wParam, lParam);
 
-                if (CommandFilter.IsJuickCommand(site, strMsg))
-                {
-                    pData.hContact = cm.GetMainContactHandle(pData.hContact);
-                    lParam = Marshal.AllocHGlobal(Marshal.SizeOf(pData));
-                    Marshal.StructureToPtr(pData, lParam, false);
+                    if (CommandFilter.IsJuickCommand(site, strMsg))
+                    {
+                        pData.hContact = cm.GetMainContactHandle(pData.hContact);
+                        if (ownData == IntPtr.Zero)
+                            lParam = ownData = Marshal.AllocHGlobal(Marshal.SizeOf(pData));
+                        Marshal.StructureToPtr(pData, lParam, false);
+                    }
+                    else
+                    {
+                        return status;
+                    }
                 }
-                else
-                {
-                    return status;
-                }
+
+                status1 = MirandaContext.Current.CallService(API.MS_PROTO_CHAINSEND, wParam, lParam);
             }
-
-            status1 = MirandaContext.Current.CallService(API.MS_PROTO_CHAINSEND, wParam, lParam);
+            finally
+            {
+                if (ownData != IntPtr.Zero)
+                    Marshal.FreeHGlobal(ownData);
+                if (messageChanged)
+                    Marshal.FreeHGlobal(pData.lParam);
+            }
             if (status != 0)
             {
                 return status;

@@ -103,7 +103,7 @@ namespace xJuick.HPP
             this.btns = new List<HppActionOleObject>();
             this.avatars = new List<HppAvatarObject>();
             this.chachedRects = new Dictionary<IntPtr, RichEditInfo>();
-            // The click actions are read once here; SettingsChanged rebuilds only the menu.
+            // The click actions are read here and again by SettingsChanged, with the menu.
             this.srmmNickAction = Settings.Instance.SRMMNickAction;
             this.srmmNumberAction = Settings.Instance.SRMMNumberAction;
             this.ap = new AvatarProcessor(site);
@@ -115,6 +115,14 @@ namespace xJuick.HPP
         /// wired to ActionMenuClick.
         /// </summary>
         private void MakeContextMenu() {
+            if (this.context != null) {
+                foreach (ActionMenuItem item in this.context.MenuItems) {
+                    if (item.Image != null) {
+                        item.Image.Dispose();
+                    }
+                }
+                this.context.Dispose();
+            }
             this.context = new ContextMenu();
             foreach (LinkButton button in Settings.Instance.SRMMLinkButtons) {
                 if (button.Enabled) {
@@ -234,6 +242,8 @@ namespace xJuick.HPP
         /// Rebuilds the menu so enabled buttons and icons follow the new settings.
         /// </summary>
         public void SettingsChanged() {
+            this.srmmNickAction = Settings.Instance.SRMMNickAction;
+            this.srmmNumberAction = Settings.Instance.SRMMNumberAction;
             this.MakeContextMenu();
         }
         public void Update() {
@@ -411,11 +421,15 @@ namespace xJuick.HPP
                 // refreshed text.
                 match = match.NextMatch();
             }
-            // JID matches become nickname buttons with the default object type.
+            // JID matches become nickname buttons with the default object type. Each button stands
+            // for its whole word as one character, so later matches move back by the length of
+            // each earlier word less one.
             match = Regexps.JidRegEx.Match(wholeText);
+            int shift = 0;
             while (match.Success) {
                 string text = match.Groups["name"].Value;
-                this.AddActionObject(richEdit, ole, handle, wholeText.IndexOf(text), text, ActionWordType.Nick);
+                this.AddActionObject(richEdit, ole, handle, match.Groups["name"].Index - shift, text, ActionWordType.Nick);
+                shift += text.Length - 1;
                 wholeText = this.GetRichEditText(richEdit);
                 match = match.NextMatch();
             }
@@ -453,6 +467,7 @@ namespace xJuick.HPP
                         Marshal.QueryInterface(objInfo.poleobj, ref IID_IOleObject, out native);
                         IActionOleObject aoleObj = (IActionOleObject) Marshal.GetTypedObjectForIUnknown(
                             native, typeof(IActionOleObject));
+                        Marshal.Release(native);
                         // IsTailObjectSet marks buttons that already have an avatar, so running
                         // this again adds no duplicates.
                         if (!aoleObj.IsTailObjectSet && aoleObj.ObjectType == ActionObjectType.FirstNick) {
@@ -465,6 +480,7 @@ namespace xJuick.HPP
                             aoleObj.IsTailObjectSet = true;
                         }
                     }
+                    Marshal.Release(objInfo.poleobj);
                 }
             }
             int num = 0;
@@ -472,8 +488,9 @@ namespace xJuick.HPP
                 int start = num + position.Value;
                 richEdit.Selection.Start = start;
                 richEdit.Selection.End = start;
-                RichEditHelpers.InsertControl(richEditOle, new HppAvatarObject(owner, this.wHandle,
-                    this.ap, position.Key));
+                HppAvatarObject avatar = new HppAvatarObject(owner, this.wHandle, this.ap, position.Key);
+                this.avatars.Add(avatar);
+                RichEditHelpers.InsertControl(richEditOle, avatar);
                 // A space follows each avatar, and DeleteAvatars removes the avatar together with
                 // it.
                 richEdit.Range(start + 1, start + 1).Text = " ";
@@ -567,6 +584,7 @@ namespace xJuick.HPP
                         Marshal.QueryInterface(objInfo.poleobj, ref IID_IOleObject, out native);
                         IActionOleObject aoleObj = (IActionOleObject) Marshal.GetTypedObjectForIUnknown(
                             native, typeof(IActionOleObject));
+                        Marshal.Release(native);
                         POINT pos = new POINT(x, y);
                         WinApi.ScreenToClient(owner, ref pos);
                         aoleObj.Left = pos.X;
@@ -579,6 +597,7 @@ namespace xJuick.HPP
                             }
                         }
                     }
+                    Marshal.Release(objInfo.poleobj);
                 }
             }
         }
@@ -620,6 +639,9 @@ namespace xJuick.HPP
                                     this.ap.Process();
                                     mi.Visible = false;
                                     continue;
+                                }
+                                if (mi.Image != null) {
+                                    mi.Image.Dispose();
                                 }
                                 mi.Image = Image.FromFile(path);
                             }

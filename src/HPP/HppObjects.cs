@@ -28,7 +28,11 @@ namespace xJuick.HPP
         }
     }
 
-    class HppAvatarObject : AvatarObject
+    /// <summary>
+    /// SetActionObjectPosition places avatars through IActionOleObject like the buttons; an avatar
+    /// is never a first nick, so ShowAvatars passes it by.
+    /// </summary>
+    class HppAvatarObject : AvatarObject, IActionOleObject
     {
         private readonly IntPtr logWnd;
 
@@ -40,6 +44,10 @@ namespace xJuick.HPP
         }
 
         public IntPtr Owner { get; }
+        public new int Left { get; set; }
+        public new int Bottom { get; set; }
+        public bool IsTailObjectSet { get; set; }
+        public ActionObjectType ObjectType => ActionObjectType.Default;
 
         public Color BgColor
         {

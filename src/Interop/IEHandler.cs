@@ -76,6 +76,13 @@ namespace xJuick.Interop
             this.wHandle = wHandle;
             documentBody = string.Empty;
             doc = IEDocumentFromHandle(this.wHandle);
+            // Without a document there is nothing to attach to; FoundIEView reports false and
+            // Update returns at once.
+            if (doc == null)
+            {
+                jsExists = false;
+                return;
+            }
 
             handler = new Handler(this);
             connPointContainer = (System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)doc;
@@ -89,7 +96,7 @@ namespace xJuick.Interop
                 object invRes = doc.Script.GetType().InvokeMember(
                     "eval", BindingFlags.InvokeMethod, null, doc.Script, new object[] { "jInit();" });
 
-                if (Core.Settings.Instance.ShowAvatars)
+                if (Core.Settings.Instance.ShowAvatars && invRes != null)
                     InsertAvatars(invRes.ToString());
             }
             catch (Exception ex)

@@ -63,7 +63,7 @@ namespace xJuick.Interop
             codes.Add(0x0215, "WM_CAPTURECHANGED");
             codes.Add(0x0434, "EM_EXGETSEL");
             codes.Add(0x0437, "EM_EXSETSEL");
-            codes.Add(0x043B, "EM_SCROLLCARET");
+            codes.Add(0x00B7, "EM_SCROLLCARET");
         }
 
         public static string Name(int code)

@@ -208,6 +208,10 @@ namespace xJuick.Opt
             IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(opd));
             Marshal.StructureToPtr(opd, ptr, false);
             MirandaContext.Current.CallService(API.MS_OPT_ADDPAGE, wparam, ptr);
+            // The host keeps its own copy of the page, so these blocks go once it returns.
+            Marshal.FreeHGlobal(ptr);
+            Marshal.FreeHGlobal(opd.szTitle);
+            Marshal.FreeHGlobal(opd.szGroup);
             return 0;
         }
 
@@ -382,7 +386,9 @@ namespace xJuick.Opt
                 }
             }
             // Start index -1 makes CB_SELECTSTRING search from the first item.
-            WinApi.SendDlgItemMessage(handle, IDI_COMBO_PREVIEW, (int)ComboBoxMessageType.CB_SELECTSTRING, -1, Marshal.StringToHGlobalAnsi(current));
+            IntPtr pcurrent = Marshal.StringToHGlobalAnsi(current);
+            WinApi.SendDlgItemMessage(handle, IDI_COMBO_PREVIEW, (int)ComboBoxMessageType.CB_SELECTSTRING, -1, pcurrent);
+            Marshal.FreeHGlobal(pcurrent);
         }
 
         /// <summary>

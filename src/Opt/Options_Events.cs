@@ -227,7 +227,8 @@ namespace xJuick.Opt
                 case IDI_BTN_HELP:
                     if (command == 0)
                     {
-                        new OptionsHelp().ShowDialog();
+                        using (OptionsHelp help = new OptionsHelp())
+                            help.ShowDialog();
                     }
                     break;
                 #endregion
@@ -244,6 +245,7 @@ namespace xJuick.Opt
                             activeContacts = actives.Sites;
                             SetModified();
                         }
+                        actives.Dispose();
                     }
                     break;
                 #endregion
@@ -260,6 +262,7 @@ namespace xJuick.Opt
                             FillPreviewEngines();
                             SetModified();
                         }
+                        edit.Dispose();
                     }
                     break;
                 #endregion
@@ -293,6 +296,7 @@ namespace xJuick.Opt
                             FillPreviewEngines();
                             SetModified();
                         }
+                        edit.Dispose();
                     }
                     break;
                 #endregion

@@ -45,9 +45,8 @@ namespace xJuick.Opt
         /// <param name="text">Text to display</param>
         void SetText(int ID, string text)
         {
-            int length;
-            IntPtr ptext = Util.GetStringPtr(text, out length);
-            WinApi.SendDlgItemMessage(handle, ID, BuiltIn.WM_SETTEXT, 0, Marshal.StringToHGlobalAnsi(text));
+            IntPtr ptext = Marshal.StringToHGlobalAnsi(text);
+            WinApi.SendDlgItemMessage(handle, ID, BuiltIn.WM_SETTEXT, 0, ptext);
             if (ptext != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(ptext);
@@ -66,7 +65,9 @@ namespace xJuick.Opt
             int length = WinApi.SendDlgItemMessage(handle, ID, BuiltIn.WM_GETTEXTLENGTH, 0, 0);
             IntPtr text = Marshal.AllocHGlobal(length + 1);
             WinApi.SendDlgItemMessage(handle, ID, BuiltIn.WM_GETTEXT, length + 1, text);
-            return Marshal.PtrToStringAnsi(text, length);
+            string result = Marshal.PtrToStringAnsi(text, length);
+            Marshal.FreeHGlobal(text);
+            return result;
         }
         #endregion
         #region ComboTest
@@ -78,12 +79,14 @@ namespace xJuick.Opt
         string GetComboText(int ID)
         {
             // Reads the selected index, then that item's text length and text, and decodes len
-            // bytes with Util.GetNormalRussian.
+            // bytes with Util.GetNormalRussian. The buffer has one more byte for the terminator.
             int tri = WinApi.SendDlgItemMessage(handle, ID, (int)ComboBoxMessageType.CB_GETCURSEL, 0, 0);
             int len = WinApi.SendDlgItemMessage(handle, ID, (int)ComboBoxMessageType.CB_GETLBTEXTLEN, tri, 0);
-            IntPtr ptr = Marshal.AllocHGlobal(len);
+            IntPtr ptr = Marshal.AllocHGlobal(len + 1);
             WinApi.SendDlgItemMessage(handle, ID, (int)ComboBoxMessageType.CB_GETLBTEXT, tri, ptr);
-            return Util.GetNormalRussian(ptr,(uint)len);
+            string result = Util.GetNormalRussian(ptr,(uint)len);
+            Marshal.FreeHGlobal(ptr);
+            return result;
         }
         /// <summary>
         /// Adds a text to a combobox

@@ -71,7 +71,7 @@ namespace xJuick.Opt
             Marshal.StructureToPtr(tvItem, tvItemPtr, false);
             WinApi.SendDlgItemMessage(mainHandle, dlgItemID, Win32TreeViewNotifications.TVN_GETITEM, 0, tvItemPtr);
 
-            InvokeOnCheckStateChanged(new Win32TreeViewItemArgs(new Win32TreeViewItem(tvItemPtr, false)));
+            InvokeOnCheckStateChanged(new Win32TreeViewItemArgs(new Win32TreeViewItem(tvItemPtr, true)));
 
             return isChecked;
         }
@@ -110,6 +110,7 @@ namespace xJuick.Opt
                     // state icon posts the check request, which is queued and handled after this
                     // notification returns.
                     hti = (TV_HITTESTINFO)Marshal.PtrToStructure(htiPtr, typeof(TV_HITTESTINFO));
+                    Marshal.FreeHGlobal(htiPtr);
 
                     if ((hti.flags & (int)Win32TreeViewHitTest.TVHT_ONITEMSTATEICON) == (int)Win32TreeViewHitTest.TVHT_ONITEMSTATEICON)
                     {
@@ -178,6 +179,9 @@ namespace xJuick.Opt
             IntPtr insertPtr = Marshal.AllocHGlobal(Marshal.SizeOf(tvi));
             Marshal.StructureToPtr(tvi, insertPtr, false);
             WinApi.SendDlgItemMessage(mainHandle, dlgItemID, Win32TreeViewMessages.TVM_INSERTITEM, 0, insertPtr);
+            // The control keeps its own copy of the item and its text.
+            Marshal.FreeHGlobal(insertPtr);
+            Marshal.FreeHGlobal(tvi.item.pszText);
         }
 
         /// <summary>
@@ -215,7 +219,8 @@ namespace xJuick.Opt
             var tvItemPtr = Marshal.AllocHGlobal(Marshal.SizeOf(tvItem));
             Marshal.StructureToPtr(tvItem, tvItemPtr, false);
             WinApi.SendDlgItemMessage(mainHandle, dlgItemID, Win32TreeViewMessages.TVM_SETITEM, 0, tvItemPtr);
-
+            Marshal.FreeHGlobal(tvItemPtr);
+            Marshal.FreeHGlobal(tvItem.pszText);
         }
 
         /// <summary>
@@ -238,6 +243,7 @@ namespace xJuick.Opt
             var tvItemPtr = Marshal.AllocHGlobal(Marshal.SizeOf(tvItem));
             Marshal.StructureToPtr(tvItem, tvItemPtr, false);
             WinApi.SendDlgItemMessage(mainHandle, dlgItemID, Win32TreeViewMessages.TVM_SETITEM, 0, tvItemPtr);
+            Marshal.FreeHGlobal(tvItemPtr);
         }
 
         /// <summary>
@@ -258,8 +264,8 @@ namespace xJuick.Opt
         
         /// <summary>
         /// Asks the control for its caret item and returns null when there is none. Otherwise a
-        /// TVITEM with a 512-byte text buffer (256 UTF-16 characters) is filled in and wrapped, and
-        /// the wrapper frees the TVITEM block.
+        /// TVITEM with a 512-byte text buffer (256 UTF-16 characters) is filled in and wrapped; the
+        /// wrapper frees the TVITEM block and the text buffer is freed after it.
         /// </summary>
         private Win32TreeViewItem CurrentItem()
         {
@@ -282,7 +288,10 @@ namespace xJuick.Opt
 
                 if (ptr != IntPtr.Zero)
                 {
-                    return new Win32TreeViewItem(ptr, true);
+                    // The wrapper has copied the text, so the text buffer goes too.
+                    Win32TreeViewItem result = new Win32TreeViewItem(ptr, true);
+                    Marshal.FreeHGlobal(item.pszText);
+                    return result;
                 }
             }
 

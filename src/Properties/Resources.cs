@@ -1,6 +1,7 @@
 /*
  * The plug-in's icons and images, embedded from Properties/ (blank placeholders).
  */
+using System.Collections.Generic;
 using System.Drawing;
 using System.Reflection;
 
@@ -8,10 +9,18 @@ namespace xJuick.Properties
 {
     static class Resources
     {
+        static readonly Dictionary<string, Icon> icons = new Dictionary<string, Icon>();
+
+        /// <summary>
+        /// Each icon is made once and kept, so a native handle given out stays valid.
+        /// </summary>
         static Icon Icon(string name)
         {
-            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("xJuick.Properties." + name + ".ico"))
-                return new Icon(stream);
+            Icon icon;
+            if (!icons.TryGetValue(name, out icon))
+                using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("xJuick.Properties." + name + ".ico"))
+                    icons[name] = icon = new Icon(stream);
+            return icon;
         }
 
         public static Image power

@@ -90,10 +90,12 @@ namespace xJuick.RichEdit
         #region IDisposable Members
 
         /// <summary>
-        /// Drops the image reference before base disposal.
+        /// Disposes the image, releasing the avatar file, before base disposal.
         /// </summary>
         public new void Dispose()
         {
+           if (image != null)
+              image.Dispose();
            image = null;
            base.Dispose();
         }

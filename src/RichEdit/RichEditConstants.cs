@@ -38,7 +38,7 @@ namespace xJuick.RichEdit
         public static int EM_LINELENGTH = 0x00C1;   // winuser
         public static int EM_POSFROMCHAR = 0x00D6;
 
-        public static int EM_GETTEXTRANGE = 68;
+        public static int EM_GETTEXTRANGE = WM_USER + 75;
         public static int EM_SETCHARFORMAT = 0x0400 + 68;
         public static int EM_HIDESELECTION = (0x0400 + 63);
         public static int EM_LINEINDEX = 0x00BB;

@@ -181,19 +181,22 @@ namespace xJuick.RichEdit
                 errMsg = ex.Message;
             }
 
-            // Every failure path leaves richEdit null. The user is shown errMsg and the
-            // constructor returns before the actions, avatar processor and context menu are
-            // created, and before Routine runs.
+            // Every failure path leaves richEdit null. Subclassing is stopped, the user is shown
+            // errMsg and the constructor returns before the actions, avatar processor and context
+            // menu are created, and before Routine runs.
             if (richEdit == null)
             {
+                // WndProc works on richEdit, so the window gets its own procedure back.
+                if (subclass != null)
+                    subclass.StopSubclass();
                 MessageBox.Show("Cant connect to SRMM's RichEdit window." + Environment.NewLine +
                     "Links highlighting will be disabled" + Environment.NewLine + Environment.NewLine + errMsg,
                     "[xJuick] SRMM init error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return;
             }
 
-            // Nick and number actions are copied once here; SettingsChanged rebuilds only the
-            // context menu and the avatars.
+            // Nick and number actions are copied here and again by SettingsChanged, which also
+            // rebuilds the context menu and the avatars.
             srmmNickAction = Settings.Instance.SRMMNickAction;
             srmmNumberAction = Settings.Instance.SRMMNumberAction;
             ap = new AvatarProcessor(site);
@@ -206,7 +209,14 @@ namespace xJuick.RichEdit
             // Each call builds a new menu from the currently enabled link buttons, replacing the
             // previous one. After them one more item with empty text and LinkDisplayType.Image is
             // always appended; actionObject_JuickClicked uses it as the slot that shows the user's
-            // avatar.
+            // avatar. The previous menu and its images are disposed first.
+            if (context != null)
+            {
+                foreach (ActionMenuItem item in context.MenuItems)
+                    if (item.Image != null)
+                        item.Image.Dispose();
+                context.Dispose();
+            }
             context = new ContextMenu();
             foreach (LinkButton it in Settings.Instance.SRMMLinkButtons)
             {
@@ -363,6 +373,8 @@ namespace xJuick.RichEdit
         /// </summary>
         public void SettingsChanged()
         {
+            srmmNickAction = Settings.Instance.SRMMNickAction;
+            srmmNumberAction = Settings.Instance.SRMMNumberAction;
             MakeContextMenu();
             Avatars();
         }
@@ -431,12 +443,14 @@ namespace xJuick.RichEdit
                               Marshal.GetTypedObjectForIUnknown(
                               ptr,
                               typeof(IActionOleObject));
+                        Marshal.Release(ptr);
 
                         POINT point = new POINT(x, y);
                         WinApi.ScreenToClient(wHandle, ref point);
                         aObject.Left = point.X;
                         aObject.Bottom = point.Y;
                     }
+                    Marshal.Release(reobject.poleobj);
                 }
             }
         }
@@ -461,7 +475,7 @@ namespace xJuick.RichEdit
             Match m = site.NumRegex.Match(body);
             // Numbers are matched first, then jids, then site nicks. Within each pass the matches
             // come from the text the regex ran on, while body is re-read after each insertion so
-            // that IndexOf searches the current document.
+            // that IndexOf, in the number and nick passes, searches the current document.
             while (m.Success)
             {
                 string fullWord = m.Groups["full"].Value;
@@ -518,12 +532,16 @@ namespace xJuick.RichEdit
             }
             // Matches jid
             m = Regexps.JidRegEx.Match(body);
+            // Each inserted button stands for its whole word as one character, so later matches
+            // move back by the length of each earlier word less one.
+            int shift = 0;
             while (m.Success)
             {
                 // Each jid's name group becomes a nick button, with no length or link check.
                 string fullWord = m.Groups["name"].Value;
 
-                AddActionObject(body.IndexOf(fullWord), fullWord, ActionWordType.Nick);
+                AddActionObject(m.Groups["name"].Index - shift, fullWord, ActionWordType.Nick);
+                shift += fullWord.Length - 1;
                 body = richEdit.Range(0, int.MaxValue).Text;
                 m = m.NextMatch();
             }
@@ -558,8 +576,9 @@ namespace xJuick.RichEdit
         {
             richEdit.Freeze();
             // Each AvatarObject is removed together with the next character, the space ShowAvatars
-            // writes after it, so cp to cp + 2 is cleared.
-            for (int i = 0, count = richEditOle.GetObjectCount(); i < count; i++)
+            // writes after it, so cp to cp + 2 is cleared. The walk runs from the last object, so
+            // a removal does not shift the indexes still to come.
+            for (int i = richEditOle.GetObjectCount() - 1; i >= 0; i--)
             {
                 REOBJECT reobject = new REOBJECT();
                 if (richEditOle.GetObject(i, reobject, GETOBJECTOPTIONS.REO_GETOBJ_POLEOBJ) == 0)
@@ -568,6 +587,7 @@ namespace xJuick.RichEdit
                     {
                         richEdit.Range(reobject.cp, reobject.cp + 2).Text = "";
                     }
+                    Marshal.Release(reobject.poleobj);
                 }
             }
 
@@ -607,6 +627,7 @@ namespace xJuick.RichEdit
                               Marshal.GetTypedObjectForIUnknown(
                               ptr,
                               typeof(IActionOleObject));
+                        Marshal.Release(ptr);
 
                         // Only FirstNick buttons without an avatar qualify; setting
                         // IsTailObjectSet keeps the next Routine from adding a second one. The
@@ -621,6 +642,7 @@ namespace xJuick.RichEdit
                             aObject.IsTailObjectSet = true;
                         }
                     }
+                    Marshal.Release(reobject.poleobj);
                 }
             }
 
@@ -713,6 +735,8 @@ namespace xJuick.RichEdit
                                 continue;
                             }
 
+                            if (item.Image != null)
+                                item.Image.Dispose();
                             item.Image = Image.FromFile(fileName);
                         }
                         else

@@ -195,8 +195,10 @@ namespace xJuick.UI {
                 this.SetMainContact();
                 this.editBox.Hide();
             }
-            // Escape hides the box without calling SetMainContact.
+            // Escape puts the cell's text back before hiding, since hiding the focused box calls
+            // SetMainContact through its lost-focus handler.
             if (e.KeyChar == 27) {
+                this.editBox.Text = this.subItemText;
                 this.editBox.Hide();
             }
         }
@@ -307,6 +309,7 @@ namespace xJuick.UI {
 
             ISite item = (ISite)this.listContacts.SelectedItems[0].Tag;
 
+            tbContacts.Text = "";
             for (int x = 0, len = item.AdditionalContacts.Length; x < len; x++) {
                 this.tbContacts.AppendText (item.AdditionalContacts[x] + Environment.NewLine);
             }
@@ -336,6 +339,8 @@ namespace xJuick.UI {
 
         private void btnOK_Click(object sender, EventArgs e)
         {
+            // Saves the box into the shown row's site, as a selection change would.
+            this.listContacts_SelectedIndexChanged(this, EventArgs.Empty);
             this.DialogResult = DialogResult.OK;
             this.Close();
         }

@@ -39,6 +39,11 @@ namespace xJuick.Tests
             return Private<T>(host.Plugin, name);
         }
 
+        static void Raise(Control control, string method, EventArgs e)
+        {
+            typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
+        }
+
         static T Private<T>(object owner, string name)
         {
             return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
@@ -118,6 +123,12 @@ namespace xJuick.Tests
             host.Toolbar.Clear();
             Virtuoso.Miranda.Plugins.Infrastructure.EventManager.NotifyEventHooks("Skin2/IconsChanged", UIntPtr.Zero, IntPtr.Zero);
             Assert.Equal(9, host.Toolbar.Count);
+
+            // The host keeps the icon handles it is given, so they must outlive a collection.
+            IntPtr icon = Utils.IconTable.GetDefaultIcon(Settings.ModuleName + "_GetTop");
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.True(Icon.FromHandle(icon).ToBitmap().Width > 0);
         }
 
         class RecordingProcessor : IMessageProcessor
@@ -232,7 +243,9 @@ namespace xJuick.Tests
         [Fact]
         public void AvatarIsFetchedFromSiteAddress()
         {
-            using (var server = Serve(new byte[] { 1, 2, 3 }, out string root))
+            var png = new MemoryStream();
+            new Bitmap(4, 4).Save(png, ImageFormat.Png);
+            using (var server = Serve(png.ToArray(), out string root))
             {
                 var site = SitesManager.CreateDefaultSiteInstance();
                 site.AvatarUrl = root + "{0}.png";
@@ -240,7 +253,14 @@ namespace xJuick.Tests
                 string path = null;
                 Assert.Null(avatars.GetUserAvatar("ugnich", (name, p) => path = p));
                 avatars.Process().Join(10000);
-                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(path));
+                Assert.Equal(png.ToArray(), File.ReadAllBytes(path));
+
+                // The avatar shown beside a nick lets go of its image when disposed.
+                var shown = new RichEdit.AvatarObject(avatars, "ugnich", Color.White);
+                var image = Private<Image>(shown, "image");
+                Assert.Equal(4, image.Width);
+                shown.Dispose();
+                Assert.Throws<ArgumentException>(() => image.Width);
             }
         }
 
@@ -282,6 +302,16 @@ namespace xJuick.Tests
             {
                 editor.Show();
                 var list = Private<ListView>(editor, "listContacts");
+                // Escape, and the focus moving on, leave the main contact as it was.
+                var box = Private<TextBox>(editor, "editBox");
+                Raise(list, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, list.Items[0].Bounds.Y + 2, 0));
+                Raise(list, "OnDoubleClick", EventArgs.Empty);
+                box.Text = "typed@x";
+                Raise(box, "OnKeyPress", new KeyPressEventArgs((char)27));
+                list.Focus();
+                Assert.False(box.Visible);
+                Assert.Equal(Bot, editor.Sites[0].MainContact);
+
                 list.Items[0].Selected = true;
                 Private<TextBox>(editor, "tbContacts").Text = "a@x" + Environment.NewLine + "  b@y " + Environment.NewLine + Environment.NewLine;
                 list.Items[0].Selected = false;
@@ -289,6 +319,12 @@ namespace xJuick.Tests
                 Assert.Equal(2, editor.Sites.Length);
                 Assert.Equal(new[] { "a@x", "b@y" }, editor.Sites[0].AdditionalContacts);
                 Settings.Instance.Sites = editor.Sites;
+
+                // APPLY keeps what was typed for the row still selected.
+                list.Items[1].Selected = true;
+                Private<TextBox>(editor, "tbContacts").Text = "c@z";
+                Private<Button>(editor, "btnOK").PerformClick();
+                Assert.Equal(new[] { "c@z" }, editor.Sites[1].AdditionalContacts);
             }
             Settings.Save();
             Settings.Reload();
