@@ -503,15 +503,17 @@ namespace xJuick.HPP
 
         /// <summary>
         /// Removes each avatar object found with the character after it, then clears the tail flag
-        /// on FirstNick buttons so ShowAvatars will add avatars again.
+        /// on FirstNick buttons so ShowAvatars will add avatars again. The walk runs from the last
+        /// object, so a removal does not shift the indexes still to come.
         /// </summary>
         private void DeleteAvatars(ITextDocument richEdit, IRichEditOle richEditOle) {
-            for (int i = 0, n = richEditOle.GetObjectCount(); i < n; i++) {
+            for (int i = richEditOle.GetObjectCount() - 1; i >= 0; i--) {
                 REOBJECT objInfo = new REOBJECT();
                 if (richEditOle.GetObject(i, objInfo, GETOBJECTOPTIONS.REO_GETOBJ_POLEOBJ) == 0) {
                     if (objInfo.clsid == AvatarObject.Guid) {
                         richEdit.Range(objInfo.cp, objInfo.cp + 2).Text = "";
                     }
+                    Marshal.Release(objInfo.poleobj);
                 }
             }
             for (int i = 0, n = this.btns.Count; i < n; i++) {

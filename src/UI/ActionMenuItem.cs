@@ -86,6 +86,7 @@ namespace xJuick.UI
             Font menuFont = SystemInformation.MenuFont;
             StringFormat sf = new StringFormat();
             SizeF textSize = e.Graphics.MeasureString(this.Text, menuFont, 1000, sf);
+            sf.Dispose();
 
             // Width is the text width plus the icon width. Height is the taller of icon and text,
             // so a 16-pixel icon beside 14.2-pixel text gives 16.
@@ -140,6 +141,7 @@ namespace xJuick.UI
                 e.Bounds.Top + e.Bounds.Height / 2, sf);
 
             brush.Dispose();
+            sf.Dispose();
         }
     }
 }
