@@ -3,12 +3,12 @@
  * shown text so that post numbers, jids and nicks become embedded ActionOleObject buttons,
  * optionally beside AvatarObject images. The constructor obtains the IRichEditOle and
  * ITextDocument interfaces, starts subclassing with WndProc and then runs Routine once; Routine
- * runs again whenever the window receives message 1097 or 14423. WndProc passes left-button
- * messages to whichever button in btns is hit, repositions buttons on the next mouse move after
- * message 15 or 14423 sets needRecalc, and shows an image preview for links. Button clicks come
- * back through actionObject_JuickClicked, which either fills and shows the menu built by
- * MakeContextMenu or formats the configured nick or number command. Every resulting command leaves
- * through the JuickClicked event.
+ * runs again whenever the window receives EM_STREAMIN or message 14423. WndProc passes
+ * left-button messages to whichever button in btns is hit, repositions buttons on the next mouse
+ * move after message 15 or 14423 sets needRecalc, and shows an image preview for links. Button
+ * clicks come back through actionObject_JuickClicked, which either fills and shows the menu built
+ * by MakeContextMenu or formats the configured nick or number command. Every resulting command
+ * leaves through the JuickClicked event.
  */
 using System;
 using System.Collections.Generic;
@@ -42,7 +42,7 @@ namespace xJuick.RichEdit
         /// <summary>
         /// This is Window Handle (HWND) of RichEdit control.
         /// </summary>
-        nint wHandle;
+        IntPtr wHandle;
         /// <summary>
         /// This is pointer to IRichEditOle interface (not COM object). 
         /// There we obtain info about items objects (avatars and action ones).
@@ -56,15 +56,15 @@ namespace xJuick.RichEdit
         /// <summary>
         /// Used to store IRichEditOle pointer at first time when we inited instance.
         /// </summary>
-        nint richEditPtr = IntPtr.Zero;
+        IntPtr richEditPtr = IntPtr.Zero;
         /// <summary>
         /// Used to store IRichEditOle pointer.
         /// </summary>
-        nint pRichEdit;
+        IntPtr pRichEdit;
         /// <summary>
         /// Used in interop to WinAPI.
         /// </summary>
-        nint tmpPtr;
+        IntPtr tmpPtr;
         /// <summary>
         /// Reference to jabber site object interface.
         /// </summary>
@@ -103,7 +103,7 @@ namespace xJuick.RichEdit
         /// wHandle must be the rich edit window; site supplies the number and nick regexes that
         /// Routine and the context menu match against.
         /// </summary>
-        public RichEditHandler(ISite site, nint wHandle)
+        public RichEditHandler(ISite site, IntPtr wHandle)
         {
             pRichEdit = IntPtr.Zero;
             tmpPtr = IntPtr.Zero;
@@ -113,7 +113,7 @@ namespace xJuick.RichEdit
 
             // A pointer-sized CoTaskMem cell, zeroed first, receives the interface pointer written
             // by EM_GETOLEINTERFACE below; Dispose frees it.
-            tmpPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(nint)));
+            tmpPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(IntPtr)));
             Marshal.WriteIntPtr(tmpPtr, IntPtr.Zero);
             try
             {
@@ -244,7 +244,7 @@ namespace xJuick.RichEdit
         /// <param name="wParam">it's depends on message</param>
         /// <param name="lParam">it's depends on message</param>
         /// <returns>process a message</returns>
-        public int WndProc(nint hWnd, int Msg, int wParam, int lParam)
+        public int WndProc(IntPtr hWnd, int Msg, int wParam, int lParam)
         {
             #region Buttons clicks processing
             // Set when a left-button message lands on a button; such a message is then not passed
@@ -253,12 +253,13 @@ namespace xJuick.RichEdit
 
             switch (Msg)
             {
-                // For 513, 514 and 515, lParam carries client coordinates in its low and high
-                // words. The first button whose HitTest accepts them takes the message: 513 sets
-                // its pressed state, 514 its released state, and 515 is only kept from the
-                // original procedure. If no button is hit, the message goes through unchanged.
-                case 513:
-                case 514:
+                // For button down, up and 515 (double-click), lParam carries client coordinates in
+                // its low and high words. The first button whose HitTest accepts them takes the
+                // message: down sets its pressed state, up its released state, and 515 is only
+                // kept from the original procedure. If no button is hit, the message goes through
+                // unchanged.
+                case Win32Constaints.WM_LBUTTONDOWN:
+                case Win32Constaints.WM_LBUTTONUP:
                 case 515:
                     // mouse handling
                     int xPos = Util.LoWord(lParam);
@@ -268,10 +269,10 @@ namespace xJuick.RichEdit
                     {
                         if (it.HitTest(xPos, yPos))
                         {
-                            if (Msg == 513)
+                            if (Msg == Win32Constaints.WM_LBUTTONDOWN)
                             {
                                 it.SetLMBDownState();
-                            }else if (Msg == 514)
+                            }else if (Msg == Win32Constaints.WM_LBUTTONUP)
                             {
                                 it.SetLMBUpState(hWnd, int.MinValue);
                             }
@@ -336,12 +337,12 @@ namespace xJuick.RichEdit
                     }
                 break;
 
-                case 1097:
+                case REConstants.EM_STREAMIN:
                     // update links highlighting for RichView
                     Routine();
                 break;
 
-                case 12:
+                case BuiltIn.WM_SETTEXT:
                     // lParam is read as a pointer to an ANSI string; when that text is null or
                     // empty the button list is emptied, dropping the buttons of the old content.
                     string newMessage = Marshal.PtrToStringAnsi(new IntPtr(lParam));
@@ -390,11 +391,11 @@ namespace xJuick.RichEdit
         public void Avatars()
         {
             // unlock read-only editor for changing.
-            bool isReadOnly = (WinApi.GetWindowLong(wHandle, WinApi.GWL_STYLE) & 0x0800) != 0;
+            bool isReadOnly = (WinApi.GetWindowLong(wHandle, WinApi.GWL_STYLE) & REConstants.ES_READONLY) != 0;
 
-            // Bit 0x0800 of the window style is tested as the read-only flag; editing needs it
-            // cleared through EM_SETREADONLY, and it is set again at the end only if it was set on
-            // entry.
+            // The ES_READONLY bit of the window style is tested as the read-only flag; editing needs
+            // it cleared through EM_SETREADONLY, and it is set again at the end only if it was set
+            // on entry.
             if (isReadOnly)
                 WinApi.SendMessage(wHandle, REConstants.EM_SETREADONLY, 0, 0);
 
@@ -435,7 +436,7 @@ namespace xJuick.RichEdit
                         // position holding the object; ScreenToClient turns them into the client
                         // coordinates that mouse messages carry in lParam.
                         range.GetPoint(REConstants.TomStart | REConstants.TA_LEFT | REConstants.TA_BOTTOM, out x, out y);
-                        nint ptr;
+                        IntPtr ptr;
                         // The COM object is reached through IOleObject and cast to
                         // IActionOleObject so its Left and Bottom can be set directly.
                         Marshal.QueryInterface(reobject.poleobj, ref IID_IOleObject, out ptr);
@@ -457,9 +458,8 @@ namespace xJuick.RichEdit
 
         void Routine()
         {
-            bool isReadOnly = false;
             // check for readonly - this is hell of simple incoming message window.
-            isReadOnly = (WinApi.GetWindowLong(wHandle, WinApi.GWL_STYLE) & 0x0800) != 0;
+            bool isReadOnly = (WinApi.GetWindowLong(wHandle, WinApi.GWL_STYLE) & REConstants.ES_READONLY) != 0;
 
             // Same read-only handling as Avatars; the flag is restored only after the avatars have
             // been shown too.
@@ -507,13 +507,13 @@ namespace xJuick.RichEdit
                     cf2.cbSize = (uint)Marshal.SizeOf(cf2);
                     cf2.szFaceName = new char[REConstants.LF_FACESIZE]; // Must create a buffer to receive the font name.
 
-                    nint wParamPtr = (nint)REConstants.SCF_SELECTION;
+                    IntPtr wParamPtr = new IntPtr(REConstants.SCF_SELECTION);
                     // The structure is copied to unmanaged memory, filled by the control, copied
                     // back and then freed. A character counts as a link only when CFM_LINK is in
                     // the mask and CFE_LINK in the effects.
-                    nint pStructure = Marshal.AllocCoTaskMem(Marshal.SizeOf(cf2));
+                    IntPtr pStructure = Marshal.AllocCoTaskMem(Marshal.SizeOf(cf2));
                     Marshal.StructureToPtr(cf2, pStructure, false);
-                    nint selMessage = (nint)WinApi.SendMessage(wHandle, REConstants.EM_GETCHARFORMAT, wParamPtr, pStructure);
+                    WinApi.SendMessage(wHandle, REConstants.EM_GETCHARFORMAT, wParamPtr, pStructure);
                     cf2 = (CHARFORMAT2_STRUCT)Marshal.PtrToStructure(pStructure, typeof(CHARFORMAT2_STRUCT));
 
                     // check for action isn't a link already
@@ -621,7 +621,7 @@ namespace xJuick.RichEdit
                 {
                     if (reobject.clsid == ActionOleObject.Guid)
                     {
-                        nint ptr;
+                        IntPtr ptr;
                         Marshal.QueryInterface(reobject.poleobj, ref IID_IOleObject, out ptr);
                         IActionOleObject aObject = (IActionOleObject)
                               Marshal.GetTypedObjectForIUnknown(
@@ -883,22 +883,22 @@ namespace xJuick.RichEdit
 
         #region JuickClicked delegate
         /// <summary>
-        /// Handlers are stored in l; add and remove are synchronized on the instance.
+        /// Handlers are stored in juickClicked; add and remove are synchronized on the instance.
         /// </summary>
-        EventHandler<ActionClickEvent> l = null;
+        EventHandler<ActionClickEvent> juickClicked = null;
         public event EventHandler<ActionClickEvent> JuickClicked
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { l += value; }
+            add { juickClicked += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { l -= value; }
+            remove { juickClicked -= value; }
         }
 
         public void InvokeJuick(ActionClickEvent e)
         {
             // Copying to a local before the null check keeps a concurrent removal from nulling the
             // delegate between the check and the call.
-            EventHandler<ActionClickEvent> handler = l;
+            EventHandler<ActionClickEvent> handler = juickClicked;
             if (handler != null)
             {
                 handler(this, e);

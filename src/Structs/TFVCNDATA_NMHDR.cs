@@ -8,16 +8,16 @@ namespace xJuick.Structs
 {
    internal struct TFVCNDATA_NMHDR
   {
-    public nint handleFrom;
+    public IntPtr handleFrom;
     public uint idFrom;
     public uint code;
     public int cbSize;
     public byte bEvent;
     public byte bAction;
-    public nint hDC;
+    public IntPtr hDC;
     public Interop.RECT rcRect;
     public Interop.COLORREF clrBackground;
     public bool fTransparent;
-    public nint lparam;
+    public IntPtr lparam;
   }
 }
