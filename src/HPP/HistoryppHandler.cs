@@ -1,7 +1,7 @@
 /*
  * Adds clickable post-number and nickname buttons, nickname avatars and link image previews to the
  * per-message rich edit controls of the History++ log. ProcessHistoryItem runs for each rendered
- * item: it registers the item's rich edit handle in chachedRects, then Routine scans the text with
+ * item: it registers the item's rich edit handle in cachedRects, then Routine scans the text with
  * the site's regular expressions and replaces matches with HppActionOleObject buttons, and
  * ShowAvatars inserts avatar objects after first nicknames. The main log window is subclassed so
  * WndProc sees mouse and scroll messages. Scrolling and new items set needRecalc, and the next
@@ -47,7 +47,7 @@ namespace xJuick.HPP
         /// Maps each item's rich edit handle to its last measured rectangle and background colour.
         /// Every button Owner must be a key here, because WndProc indexes the dictionary directly.
         /// </summary>
-        private Dictionary<IntPtr, RichEditInfo> chachedRects;
+        private Dictionary<IntPtr, RichEditInfo> cachedRects;
         private AvatarProcessor ap;
         private ContextMenu context;
         private SimpleWordAction srmmNickAction;
@@ -102,7 +102,7 @@ namespace xJuick.HPP
             }
             this.btns = new List<HppActionOleObject>();
             this.avatars = new List<HppAvatarObject>();
-            this.chachedRects = new Dictionary<IntPtr, RichEditInfo>();
+            this.cachedRects = new Dictionary<IntPtr, RichEditInfo>();
             // The click actions are read here and again by SettingsChanged, with the menu.
             this.srmmNickAction = Settings.Instance.SRMMNickAction;
             this.srmmNumberAction = Settings.Instance.SRMMNumberAction;
@@ -152,7 +152,7 @@ namespace xJuick.HPP
                 case 515: { // WM_LBUTTONDBLCLK
                     for (int i = 0, n = this.btns.Count; i < n; i++) {
                         HppActionOleObject button = this.btns[i];
-                        RECT buttonRect = this.chachedRects[this.btns[i].Owner].Rect;
+                        RECT buttonRect = this.cachedRects[this.btns[i].Owner].Rect;
                         // Button coordinates are relative to the button's own item, so the item
                         // top is subtracted from y; items not yet measured have an empty rect and
                         // are skipped.
@@ -197,7 +197,7 @@ namespace xJuick.HPP
                     }
                     for (int i = 0, n = this.btns.Count; i < n; i++) {
                         HppActionOleObject button = this.btns[i];
-                        RECT buttonRect = this.chachedRects[this.btns[i].Owner].Rect;
+                        RECT buttonRect = this.cachedRects[this.btns[i].Owner].Rect;
                         if (!buttonRect.IsEmpty) {
                             // Each button gets the move so it can update its hover state, again
                             // with y made relative to its item.
@@ -207,7 +207,7 @@ namespace xJuick.HPP
                     // Bit 8 of wParam is MK_CONTROL, so the preview shows only while Ctrl is held
                     // and the setting is on.
                     if ((wParam & 8) == 8 && Settings.Instance.ShowPreview) {
-                        foreach (KeyValuePair<IntPtr, RichEditInfo> rect in this.chachedRects) {
+                        foreach (KeyValuePair<IntPtr, RichEditInfo> rect in this.cachedRects) {
                             // Finds the item whose rectangle holds the cursor vertically; the
                             // cursor is then made relative to that item before the character
                             // lookup.
@@ -281,7 +281,7 @@ namespace xJuick.HPP
         private void RecalcRects() {
             this.inRecalc = true;
             Dictionary<IntPtr, RichEditInfo> newCachedRects = new Dictionary<IntPtr, RichEditInfo>();
-            foreach (KeyValuePair<IntPtr, RichEditInfo> rect in this.chachedRects) {
+            foreach (KeyValuePair<IntPtr, RichEditInfo> rect in this.cachedRects) {
                 IntPtr handle = rect.Key;
                 RichEditInfo reInfo = RichEditHelpers.GetRichEditInfo(handle, this.wHandle);
                 RECT newRect = reInfo.Rect;
@@ -300,7 +300,7 @@ namespace xJuick.HPP
                 // present in the new cache.
                 this.avatars[i].BgColor = newCachedRects[this.avatars[i].Owner].BgColor;
             }
-            this.chachedRects = newCachedRects;
+            this.cachedRects = newCachedRects;
             this.inRecalc = false;
         }
 
@@ -329,12 +329,12 @@ namespace xJuick.HPP
             // Outside a recalculation, a handle seen before is being re-rendered: its old buttons
             // are dropped, and its entry is reset to Empty until the next RecalcRects measures it.
             if (!this.inRecalc) {
-                if (this.chachedRects.ContainsKey(smallHandle)) {
+                if (this.cachedRects.ContainsKey(smallHandle)) {
                     this.ClearButtons(smallHandle);
                 }
                 // The entry must exist before Routine adds buttons, because WndProc looks up each
                 // button's Owner in this dictionary.
-                this.chachedRects[smallHandle] = RichEditInfo.Empty;
+                this.cachedRects[smallHandle] = RichEditInfo.Empty;
             }
             if (doc != null) {
                 this.Routine(doc, richOle, smallHandle);
@@ -362,21 +362,20 @@ namespace xJuick.HPP
         private void Routine(ITextDocument richEdit, IRichEditOle ole, IntPtr handle) {
             string wholeText = this.GetRichEditText(richEdit);
             bool isReadOnly = false;
-            // Style bit 2048 is ES_READONLY; the control is made writable so objects can be
-            // inserted, and made read-only again at the end.
-            if ((WinApi.GetWindowLong(handle, WinApi.GWL_STYLE) & 2048) != 0) {
+            // The control is made writable so objects can be inserted, and made read-only again at
+            // the end.
+            if ((WinApi.GetWindowLong(handle, WinApi.GWL_STYLE) & REConstants.ES_READONLY) != 0) {
                 isReadOnly = true;
                 WinApi.SendMessage(handle, REConstants.EM_SETREADONLY, 0, 0);
             }
             // Display updates stay suspended until Unfreeze after all three passes.
             richEdit.Freeze();
-            Match match;
-            match = this.site.NumRegex.Match(wholeText);
+            Match match = this.site.NumRegex.Match(wholeText);
             while (match.Success) {
                 string whole = match.Groups["full"].Value;
                 // A non-empty cmnt group marks a comment reference; otherwise the match is a post.
-                ActionWordType emn = (String.IsNullOrEmpty((match.Groups["cmnt"])
-                        .Value) ? ActionWordType.Post : ActionWordType.Comments);
+                ActionWordType actionType = String.IsNullOrEmpty(match.Groups["cmnt"].Value) ?
+                        ActionWordType.Post : ActionWordType.Comments;
                 // The position is the first occurrence of the matched text in the current text,
                 // not the match index in the text the regex first scanned.
                 int start = wholeText.IndexOf(whole);
@@ -395,12 +394,12 @@ namespace xJuick.HPP
                     charFormat.cbSize = (uint) Marshal.SizeOf(charFormat);
                     // The face name array has to exist before StructureToPtr marshals the struct
                     // into native memory.
-                    charFormat.szFaceName = new char[32];
+                    charFormat.szFaceName = new char[REConstants.LF_FACESIZE];
                     IntPtr wParam = new IntPtr(REConstants.SCF_SELECTION);
                     IntPtr lParam =
                         Marshal.AllocCoTaskMem(Marshal.SizeOf(charFormat));
                     Marshal.StructureToPtr(charFormat, lParam, false);
-                    new IntPtr(WinApi.SendMessage(handle, UnsafeConstants.EM_GETCHARFORMAT, wParam, lParam));
+                    WinApi.SendMessage(handle, REConstants.EM_GETCHARFORMAT, wParam, lParam);
                     charFormat = (CHARFORMAT2_STRUCT) Marshal.
                         PtrToStructure(lParam, typeof(CHARFORMAT2_STRUCT));
                     if ((charFormat.dwMask & REConstants.CFM_LINK) == REConstants.CFM_LINK &&
@@ -412,7 +411,7 @@ namespace xJuick.HPP
                     Marshal.FreeCoTaskMem(lParam);
                 }
                 if (process) {
-                    this.AddActionObject(richEdit, ole, handle, start, whole, emn);
+                    this.AddActionObject(richEdit, ole, handle, start, whole, actionType);
                     // The button now occupies the word's place, so the text is refreshed before
                     // the next IndexOf.
                     wholeText = this.GetRichEditText(richEdit);
@@ -438,8 +437,8 @@ namespace xJuick.HPP
                 string name = match.Groups["name"].Value;
                 // A non-empty isFirst group makes a FirstNick button, the only kind ShowAvatars
                 // places an avatar beside.
-                ActionObjectType type = String.IsNullOrEmpty((match.Groups["isFirst"])
-                        .Value) ? ActionObjectType.Default : ActionObjectType.FirstNick;
+                ActionObjectType type = String.IsNullOrEmpty(match.Groups["isFirst"].Value) ?
+                        ActionObjectType.Default : ActionObjectType.FirstNick;
                 this.AddActionObject(richEdit, ole, handle, wholeText.IndexOf(name), name, ActionWordType.Nick, type);
                 wholeText = this.GetRichEditText(richEdit);
                 match = match.NextMatch();
@@ -473,7 +472,7 @@ namespace xJuick.HPP
                         if (!aoleObj.IsTailObjectSet && aoleObj.ObjectType == ActionObjectType.FirstNick) {
                             // The first character of the nickname is dropped to form the avatar
                             // key. Adding positions.Count is half of the shift caused by earlier
-                            // insertions; num adds the other half, since each insertion adds two
+                            // insertions; shift adds the other half, since each insertion adds two
                             // characters. Buttons at 10 and 30 are stored as 10 and 31, then
                             // inserted at 10 and 32.
                             positions.Add(new KeyValuePair<string, int>(aoleObj.Text.Substring(1), objInfo.cp + positions.Count));
@@ -483,9 +482,9 @@ namespace xJuick.HPP
                     Marshal.Release(objInfo.poleobj);
                 }
             }
-            int num = 0;
+            int shift = 0;
             foreach (KeyValuePair<string, int> position in positions) {
-                int start = num + position.Value;
+                int start = shift + position.Value;
                 richEdit.Selection.Start = start;
                 richEdit.Selection.End = start;
                 HppAvatarObject avatar = new HppAvatarObject(owner, this.wHandle, this.ap, position.Key);
@@ -494,7 +493,7 @@ namespace xJuick.HPP
                 // A space follows each avatar, and DeleteAvatars removes the avatar together with
                 // it.
                 richEdit.Range(start + 1, start + 1).Text = " ";
-                num++;
+                shift++;
             }
             // The avatar processor runs once all avatar objects are placed.
             this.ap.Process();
@@ -678,53 +677,53 @@ namespace xJuick.HPP
         }
 
         private string GetCurrentURL(int x, int y, ITextDocument richEdit, IntPtr handle) {
-            POINTL pointFromPoint = new POINTL(x, y);
+            POINTL point = new POINTL(x, y);
             // The last error is cleared first, so the check below sees only this SendMessage.
             Subclassing.SetLastError(0);
-            int charIndexFromPoint = WinApi.SendMessage(handle, REConstants.EM_CHARFROMPOS, 0, ref pointFromPoint);
+            int charPos = WinApi.SendMessage(handle, REConstants.EM_CHARFROMPOS, 0, ref point);
             switch (Marshal.GetLastWin32Error()) {
                 case 0:
                 // Error 6 is accepted together with 0.
                 case 6: {
-                    if (charIndexFromPoint <= 0) {
+                    if (charPos <= 0) {
                         return null;
                     }
-                    int selLine = WinApi.SendMessage(handle, REConstants.EM_EXLINEFROMCHAR, 0, charIndexFromPoint);
-                    // of is the character's offset within its line, and text below is that whole
-                    // line.
-                    int of = charIndexFromPoint - WinApi.SendMessage(handle, REConstants.EM_LINEINDEX, selLine, 0);
-                    int len = WinApi.SendMessage(handle, REConstants.EM_LINELENGTH, charIndexFromPoint, 0);
-                    string text = richEdit.Range(charIndexFromPoint - of, charIndexFromPoint - of + len).Text;
-                    if (string.IsNullOrEmpty(text)) {
+                    int currLine = WinApi.SendMessage(handle, REConstants.EM_EXLINEFROMCHAR, 0, charPos);
+                    // absPos is the character's offset within its line, and line below is that
+                    // whole line.
+                    int absPos = charPos - WinApi.SendMessage(handle, REConstants.EM_LINEINDEX, currLine, 0);
+                    int lineLength = WinApi.SendMessage(handle, REConstants.EM_LINELENGTH, charPos, 0);
+                    string line = richEdit.Range(charPos - absPos, charPos - absPos + lineLength).Text;
+                    if (string.IsNullOrEmpty(line)) {
                         return null;
                     }
                     // A point at the end of the line has no word under it.
-                    if (of == len) {
+                    if (absPos == lineLength) {
                         return null;
                     }
-                    string find = string.Empty;
-                    int index = of - 1;
-                    int index2 = of - 1;
+                    string url = string.Empty;
+                    int startPos = absPos - 1;
+                    int endPos = absPos - 1;
                     try {
-                        while (index >= 0) {
-                            if (text[index] == ' ') {
+                        while (startPos >= 0) {
+                            if (line[startPos] == ' ') {
                                 break;
                             }
-                            index--;
+                            startPos--;
                         }
-                        index++;
-                        if (index2 == -1) {
+                        startPos++;
+                        if (endPos == -1) {
                             return null;
                         }
-                        while ((index2 < len) && (text[index2] != ' ')) {
-                            index2++;
+                        while ((endPos < lineLength) && (line[endPos] != ' ')) {
+                            endPos++;
                         }
-                        if (index2 < index) {
+                        if (endPos < startPos) {
                             return null;
                         }
-                        find = text.Substring(index, index2 - index).Trim();
-                        if (find.IndexOf("http://") != -1) {
-                            return find;
+                        url = line.Substring(startPos, endPos - startPos).Trim();
+                        if (url.IndexOf("http://") != -1) {
+                            return url;
                         }
                     }
                     catch {
