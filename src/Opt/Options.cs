@@ -33,8 +33,7 @@ namespace xJuick.Opt
         const int IDD_OPTIONS_DIALOG = 0x29A;
         #region GroupBox IDs
         /// <summary>
-        /// IDI_LBL_INFO has the value 1, which Init uses directly for the version and log-engine
-        /// text.
+        /// Label that Init fills with the version and log-engine text.
         /// </summary>
         const int IDI_LBL_INFO = 0x01;
         const int IDI_GB_INFO = 0x02;
@@ -234,7 +233,7 @@ namespace xJuick.Opt
             SetText(IDI_TXT_DEFAULT_NUMBER, Settings.Instance.SRMMNumberAction.Action);
             SetCheckState(IDI_CHK_DEFAULT_NICK_AUTO, Settings.Instance.SRMMNickAction.Autosend);
             SetCheckState(IDI_CHK_DEFAULT_NUMBER_AUTO, Settings.Instance.SRMMNumberAction.Autosend);
-            SetText(1, string.Concat("xJuick", " v", Plugin.VERSION, "a", Environment.NewLine, "Your's current log engine is '",
+            SetText(IDI_LBL_INFO, string.Concat("xJuick", " v", Plugin.VERSION, "a", Environment.NewLine, "Your's current log engine is '",
             LogWindow.GetViewMode(), "' on '", LogWindow.CurrentLogEngine, "'"));
             ClearComboBox(IDI_COMBO_ACTIVEPROTOCOL);
             // Lists protocols of contacts that match a site's main contact. The first entry equal
@@ -491,10 +490,8 @@ namespace xJuick.Opt
             // list is sorted before it is returned.
             ContactManager.SettingOwner protocolOwner = new ContactManager.SettingOwner("Protocol");
             List<string> contacts = new List<string>();
-            int max = 0;
             foreach (IntPtr handle in MirandaContext.Current.MirandaDatabase.GetContactHandles())
             {
-                max++;
                 ContactInfo info = ContactInfo.FromHandle(handle);
                 if (info == null) continue;
                 if (info.UniqueID == null) continue;

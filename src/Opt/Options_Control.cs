@@ -34,8 +34,7 @@ namespace xJuick.Opt
         {
             // Reads lastSelectedMenu, not the combo, so it reflects the last handled selection
             // change. The Buttons mode and any unknown text map to Always.
-            string tmodeType = lastSelectedMenu;
-            switch (tmodeType)
+            switch (lastSelectedMenu)
             {
                 case mContextAlways:
                     return LinkDisplayType.Always;
@@ -78,8 +77,7 @@ namespace xJuick.Opt
             // buttons whose display type matches, so a link added in one mode appears only under
             // that mode.
             tree.ClearItems();
-            string menuType = lastSelectedMenu;
-            switch (menuType)
+            switch (lastSelectedMenu)
             {
                 case mButtons:
                     for (int i = 0, j = clonedButtons.Count; i < j; i++)
@@ -115,7 +113,7 @@ namespace xJuick.Opt
         /// <param name="lParam">l param</param>
         /// <returns></returns>
         int WndProc(IntPtr hWnd, int Msg, int wParam, int lParam)
-        {//1124
+        {
             switch (Msg)
             {
                 //WM_INITDIALOG

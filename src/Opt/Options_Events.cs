@@ -64,9 +64,8 @@ namespace xJuick.Opt
                 #region Combos
                 #region IDI_COMBO_ACTIVEPROTOCOL
                 case IDI_COMBO_ACTIVEPROTOCOL:
-                    // Code 1 is the one the preview combo handler below marks as a selection
-                    // change. Any new protocol choice marks the page changed.
-                    if (command == 1)
+                    // Any new protocol choice marks the page changed.
+                    if (command == (int)ChangedStates.CBN_SELCHANGE)
                     {
                         SetModified();
                     }
@@ -137,7 +136,7 @@ namespace xJuick.Opt
                     }
                     break;
                 case IDI_COMBO_PREVIEW:
-                    if (command == 1)//CBN_SELCHANGE
+                    if (command == (int)ChangedStates.CBN_SELCHANGE)
                     {
                         SetModified();
                         // Remove and Edit are disabled while the doNotUse placeholder is selected.

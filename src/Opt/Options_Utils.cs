@@ -80,10 +80,10 @@ namespace xJuick.Opt
         {
             // Reads the selected index, then that item's text length and text, and decodes len
             // bytes with Util.GetNormalRussian. The buffer has one more byte for the terminator.
-            int tri = WinApi.SendDlgItemMessage(handle, ID, (int)ComboBoxMessageType.CB_GETCURSEL, 0, 0);
-            int len = WinApi.SendDlgItemMessage(handle, ID, (int)ComboBoxMessageType.CB_GETLBTEXTLEN, tri, 0);
+            int selected = WinApi.SendDlgItemMessage(handle, ID, (int)ComboBoxMessageType.CB_GETCURSEL, 0, 0);
+            int len = WinApi.SendDlgItemMessage(handle, ID, (int)ComboBoxMessageType.CB_GETLBTEXTLEN, selected, 0);
             IntPtr ptr = Marshal.AllocHGlobal(len + 1);
-            WinApi.SendDlgItemMessage(handle, ID, (int)ComboBoxMessageType.CB_GETLBTEXT, tri, ptr);
+            WinApi.SendDlgItemMessage(handle, ID, (int)ComboBoxMessageType.CB_GETLBTEXT, selected, ptr);
             string result = Util.GetNormalRussian(ptr,(uint)len);
             Marshal.FreeHGlobal(ptr);
             return result;

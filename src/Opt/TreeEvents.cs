@@ -62,8 +62,8 @@ namespace xJuick.Opt
         /// </summary>
         public bool IsChecked(IntPtr hTreeItem)
         {
-            Boolean isChecked = (WinApi.SendDlgItemMessage(mainHandle, dlgItemID,
-                Win32TreeViewCommands.TVM_GETITEMSTATE, hTreeItem.ToInt32(), 0xF000) >> 12) == 2;
+            bool isChecked = (WinApi.SendDlgItemMessage(mainHandle, dlgItemID,
+                Win32TreeViewCommands.TVM_GETITEMSTATE, hTreeItem.ToInt32(), (int)Win32TreeViewMask.TVIS_STATEIMAGEMASK) >> 12) == 2;
             
             TVITEM tvItem = new TVITEM {hItem = hTreeItem, mask = (uint)(Win32TreeViewMask.TVIF_HANDLE | Win32TreeViewMask.TVIF_PARAM)};
             var tvItemPtr = Marshal.AllocHGlobal(Marshal.SizeOf(tvItem));
