@@ -140,9 +140,7 @@ namespace xJuick
             // its extension, so a name like work.dat gives a "work" subfolder, created if absent.
             if (ServiceManager.ServiceExists(API.MS_DB_GETPROFILEPATH))
             {
-                IntPtr ptr = IntPtr.Zero;
-
-                ptr = Marshal.AllocHGlobal(512);
+                IntPtr ptr = Marshal.AllocHGlobal(512);
                 MirandaContext.Current.CallService(API.MS_DB_GETPROFILEPATH, new IntPtr(512), ptr);
                 string dir = Utils.Util.GetNormalRussian(ptr);
                 Marshal.FreeHGlobal(ptr);

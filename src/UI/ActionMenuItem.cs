@@ -112,28 +112,28 @@ namespace xJuick.UI
             StringFormat sf = new StringFormat();
             sf.LineAlignment = StringAlignment.Center;
 
-            Rectangle chenter = e.Bounds;
-            chenter.Width = itemImage.Width;
-            chenter.Height = itemImage.Height;
+            Rectangle imageRect = e.Bounds;
+            imageRect.Width = itemImage.Width;
+            imageRect.Height = itemImage.Height;
 
             // For Image display the icon is centered both ways within the bounds; otherwise it
             // stays at the left edge and is centered only vertically.
             if (displayType != LinkDisplayType.Image)
-                chenter.Y = e.Bounds.Top + (e.Bounds.Height - itemImage.Height) / 2;
+                imageRect.Y = e.Bounds.Top + (e.Bounds.Height - itemImage.Height) / 2;
             else
             {
-                chenter.X = e.Bounds.Left + (e.Bounds.Width - itemImage.Width) / 2 ;
-                chenter.Y = e.Bounds.Top + (e.Bounds.Height - itemImage.Height) / 2;
+                imageRect.X = e.Bounds.Left + (e.Bounds.Width - itemImage.Width) / 2 ;
+                imageRect.Y = e.Bounds.Top + (e.Bounds.Height - itemImage.Height) / 2;
             }
 
             Rectangle clip = e.Bounds;
-            clip.X += chenter.Width;
+            clip.X += imageRect.Width;
 
             e.Graphics.FillRectangle(
                 (e.State & DrawItemState.Selected) != 0 ?
                 SystemBrushes.Highlight : SystemBrushes.Menu, e.Bounds);
 
-            e.Graphics.DrawImage(itemImage, chenter);
+            e.Graphics.DrawImage(itemImage, imageRect);
             // Text starts just after the icon width and, because LineAlignment is Center, is
             // vertically centered on the middle of the bounds.
             e.Graphics.DrawString(this.Text, menuFont, brush,
