@@ -492,15 +492,15 @@ namespace xJuick
 
             var renderDetails = (ItemRenderDetails)Marshal.PtrToStructure(lParam, typeof(ItemRenderDetails));
 
-            // Items are skipped unless bit 0x4 of bHistoryWindow is set, when bit 0x2 of dwFlags
-            // is set, or when the contact is neither main nor forked. The rest go to
-            // ProcessHistoryItem with wParam as the handle.
-            if ((renderDetails.bHistoryWindow & 0x4) != 0x4)
+            // Items are skipped unless the IRDHW_EXTERNALGRID bit (0x4) of bHistoryWindow is set,
+            // when the IRDF_INLINE bit (0x2) of dwFlags is set, or when the contact is neither main
+            // nor forked. The rest go to ProcessHistoryItem with wParam as the handle.
+            if ((renderDetails.bHistoryWindow & HppConstaints.IRDHW_EXTERNALGRID) != HppConstaints.IRDHW_EXTERNALGRID)
             {
                 return 0;
             }
 
-            if ((renderDetails.dwFlags & 0x2) == 0x2)
+            if ((renderDetails.dwFlags & HppConstaints.IRDF_INLINE) == HppConstaints.IRDF_INLINE)
             {
                 return 0;
             }
