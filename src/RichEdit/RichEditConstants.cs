@@ -39,11 +39,11 @@ namespace xJuick.RichEdit
         public static int EM_POSFROMCHAR = 0x00D6;
 
         public static int EM_GETTEXTRANGE = WM_USER + 75;
-        public static int EM_SETCHARFORMAT = 0x0400 + 68;
-        public static int EM_HIDESELECTION = (0x0400 + 63);
+        public static int EM_SETCHARFORMAT = WM_USER + 68;
+        public static int EM_HIDESELECTION = (WM_USER + 63);
         public static int EM_LINEINDEX = 0x00BB;
-        public static int EM_EXLINEFROMCHAR = ( 1024 +54 );
-        public static int EM_GETOLEINTERFACE = 0x0400 + 60;
+        public static int EM_EXLINEFROMCHAR = (WM_USER + 54);
+        public static int EM_GETOLEINTERFACE = WM_USER + 60;
         public static int EM_SETREADONLY = 0x00CF;
         public static int TomStart = 32;
         public static int TomEnd = 0;
